@@ -658,6 +658,7 @@ namespace Renleno.DesktopLyrics
             // A lock request is ignored while unpaired, so the pairing screen always stays
             // clickable.
             if (value && !connected) return;
+            bool unlocking = locked && !value;
             locked = value;
             if (handle != IntPtr.Zero)
             {
@@ -668,10 +669,10 @@ namespace Renleno.DesktopLyrics
                 int extended = GetWindowLong(handle, -20);
                 SetWindowLong(handle, -20, value ? extended | WsExTransparent : extended & ~WsExTransparent);
             }
-            // Unlocking also activates the window. That raises Activated again, but locked is
-            // already false by then, so the handler at the Activated subscription does not
-            // recurse.
-            if (!value) Activate();
+            // Unlocking a locked window also activates it. That raises Activated again, but locked
+            // is already false by then, so the handler at the Activated subscription does not
+            // recurse. A window that was not locked keeps the focus where it is.
+            if (unlocking) Activate();
             PaintChrome();
         }
 
@@ -702,13 +703,16 @@ namespace Renleno.DesktopLyrics
                 // Values that passed their checks before a failure stay applied.
                 if (values.TryGetValue("left", out number) && !double.IsNaN(number)) Left = number;
                 if (values.TryGetValue("top", out number) && !double.IsNaN(number)) Top = number;
+                // Screen areas are in pixels while Left and Top are device-independent units, so
+                // the areas are scaled by the primary screen's width in units over its pixels.
+                double scale = SystemParameters.PrimaryScreenWidth / Forms.Screen.PrimaryScreen.Bounds.Width;
                 bool visible = Forms.Screen.AllScreens.Any(screen => {
                     var area = screen.WorkingArea;
                     // A saved position counts as visible if at least 80 px of width lies inside
                     // some screen's working area and the top sits between 20 px above that area
                     // and 60 px above its bottom. Otherwise the window returns to the default
                     // spot.
-                    return Left + Width > area.Left + 80 && Left < area.Right - 80 && Top > area.Top - 20 && Top < area.Bottom - 60;
+                    return Left + Width > area.Left * scale + 80 && Left < area.Right * scale - 80 && Top > area.Top * scale - 20 && Top < area.Bottom * scale - 60;
                 });
                 if (!visible)
                 {
