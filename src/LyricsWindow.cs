@@ -252,9 +252,8 @@ namespace Renleno.DesktopLyrics
                 }
             };
 
-            var icon = Drawing.Icon.ExtractAssociatedIcon(typeof(LyricsWindow).Assembly.Location);
-            appIcon = icon;
-            tray = new Forms.NotifyIcon { Icon = icon ?? Drawing.SystemIcons.Application, Text = "Renleno Lyrics", Visible = true };
+            appIcon = Drawing.Icon.ExtractAssociatedIcon(typeof(LyricsWindow).Assembly.Location);
+            tray = new Forms.NotifyIcon { Icon = appIcon ?? Drawing.SystemIcons.Application, Text = "Renleno Lyrics", Visible = true };
             var menu = new Forms.ContextMenuStrip();
             // Tray actions are queued onto the window's dispatcher. Unlocking first makes the
             // restored window take clicks again.
@@ -281,8 +280,7 @@ namespace Renleno.DesktopLyrics
             SourceInitialized += (sender, e) =>
             {
                 handle = new WindowInteropHelper(this).Handle;
-                var source = HwndSource.FromHwnd(handle);
-                source.AddHook(WindowMessages);
+                HwndSource.FromHwnd(handle).AddHook(WindowMessages);
                 // Modifiers are MOD_ALT | MOD_CONTROL | MOD_NOREPEAT and 0x4C is the L key. Id 1
                 // must match the WM_HOTKEY check in WindowMessages and the UnregisterHotKey call
                 // on close.
@@ -523,8 +521,7 @@ namespace Renleno.DesktopLyrics
             // The default colour keeps the fixed Soft tone for the side lines. Any other colour
             // reuses the chosen colour at 82% opacity.
             previous.Foreground = next.Foreground = lyricColor == DefaultLyricColor ? Soft : secondary;
-            Effect effect = shadow;
-            previous.Effect = current.Effect = next.Effect = effect;
+            previous.Effect = current.Effect = next.Effect = shadow;
             PaintChrome();
         }
 
