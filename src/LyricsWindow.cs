@@ -692,7 +692,7 @@ namespace Renleno.DesktopLyrics
                 var values = new JavaScriptSerializer().Deserialize<Dictionary<string, double>>(File.ReadAllText(settingsPath));
                 if (values == null) return;
                 double number;
-                if (values.TryGetValue("width", out number) && number >= 400 && number <= 1200) Width = number;
+                if (values.TryGetValue("width", out number) && number >= MinWidth && number <= MaxWidth) Width = number;
                 if (values.TryGetValue("font", out number) && number >= 22 && number <= 42) lyricSize = number;
                 // The colour is accepted only as a whole number within 0..0xFFFFFF.
                 if (values.TryGetValue("lyricColor", out number) && number >= 0 && number <= 0xFFFFFF && number == Math.Truncate(number)) lyricColor = (int)number;
